@@ -1,0 +1,52 @@
+/*
+ * Supplies items of one graph content source by GUID: the GUIDs are split into batches, each batch
+ * is mapped to external ids, the matching documents are listed from the graph service, and they
+ * are built into CMS content.
+ */
+using System.ComponentModel.DataAnnotations;
+using EPiServer;
+using EPiServer.ContentSources;
+using EPiServer.Core;
+using EPiServer.ServiceLocation;
+using EPiServer.Shell.ObjectEditing;
+using Microsoft.Extensions.Logging;
+using Dalnonix.Graph.Cms.ContentSources.GraphQuery;
+
+namespace Dalnonix.Graph.Cms.ContentSources.Internal;
+
+internal class GraphContentSource : CachableContentSource
+{
+    readonly ContentSourceModel contentSourceModel;
+    readonly IGraphIdMapper idMapper;
+    readonly IGraphContentBuilder contentBuilder;
+    readonly GraphQuery.IContentDocumentLoader graphLoader;
+
+    public string Key => contentSourceModel.Key;
+
+    /// <summary>
+    /// The key, source key and source type form a slash-separated path, so each configured source
+    /// gets its own search area.
+    /// </summary>
+    public override string SearchArea => $"graph/{Key}/{contentSourceModel.SourceKey}/{contentSourceModel.SourceType}";
+
+    protected override async Task<IList<IContent>> GetItemsAsync(
+        IEnumerable<Guid> contentGuids, 
+        GetContentOptions getContentOptions, 
+        CancellationToken cancellationToken = default)
+    {
+		return await GraphQuery.Internal.BatchProcessor.CallInBatchesAsync(
+			contentGuids.ToList(), 
+			async guids =>
+		{
+			// Each batch is mapped under this source's key, so GUIDs are resolved only against
+			// this source's mappings.
+			var mappings = idMapper.ResolveExternalIds(contentSourceModel.Key, guids);
+			var documents = await graphLoader.ListAsync(
+				mappings.Select(e => e.ExternalId), 
+                contentSourceModel, 
+                false,
+                cancellationToken);
+			return contentBuilder.BuildFromJson(contentSourceModel, documents, null);
+		});
+	}
+}
