@@ -16,7 +16,6 @@ using EPiServer.ContentSources;
 using EPiServer.Web;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
-using EPiServer.Logging;
 
 namespace Dalnonix.Graph.Cms.ContentSources.Internal;
 

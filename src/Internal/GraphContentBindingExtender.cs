@@ -5,7 +5,6 @@
  * site's identifier. Any miss along the way returns null.
  */
 using EPiServer.ContentBindings;
-using EPiServer.ContentBindings.ExtendedProperty;
 using EPiServer.Core;
 using EPiServer.Web;
 

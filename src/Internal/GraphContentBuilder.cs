@@ -76,7 +76,7 @@ internal class GraphContentBuilder : IGraphContentBuilder
         return contentItems;
     }
 
-    public IList<(int originalIndex, IContent content)> BuildIndexedFromJson(ContentSourceModel contentSourceModel,
+    public IList<(int Index, IContent Content)> BuildIndexedFromJson(ContentSourceModel contentSourceModel,
         JsonElement graphJsonResult, IList<ContentSourceModel> contentSourceModels = null)
     {
         var contentItems = new List<(int, IContent)>();
@@ -99,7 +99,7 @@ internal class GraphContentBuilder : IGraphContentBuilder
         {
             // The ID is taken as text, so numeric and string IDs are compared and looked up as
             // strings.
-            var id = graphItem.GetPropertyOrThrow(propertyMappingFieldId).GetJsonValue().ToString();
+            var id = graphItem.GetPropertyOrThrow(propertyMappingFieldId).GetJsonValue()?.ToString();
             if (id != null)
             {
                 var itemSourceModel = contentSourceModel;

@@ -7,9 +7,9 @@ using System.ComponentModel.DataAnnotations;
 using EPiServer;
 using EPiServer.ContentSources;
 using EPiServer.Core;
-using EPiServer.ServiceLocation;
-using EPiServer.Shell.ObjectEditing;
+using EPiServer.Framework.Cache;
 using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
 using Dalnonix.Graph.Cms.ContentSources.GraphQuery;
 
 namespace Dalnonix.Graph.Cms.ContentSources.Internal;
@@ -20,6 +20,17 @@ internal class GraphContentSource : CachableContentSource
     readonly IGraphIdMapper idMapper;
     readonly IGraphContentBuilder contentBuilder;
     readonly GraphQuery.IContentDocumentLoader graphLoader;
+
+    public GraphContentSource(ContentSourceModel contentSourceModel, IGraphIdMapper idMapper, IGraphContentBuilder contentBuilder,
+        GraphQuery.IContentDocumentLoader graphLoader, IContentCacheKeyCreator contentCacheKeyCreator,
+        ISynchronizedObjectInstanceCache objectInstanceCache, IOptions<ContentOptions> contentOptions)
+        : base(contentCacheKeyCreator, objectInstanceCache, contentOptions)
+    {
+        this.contentSourceModel = contentSourceModel;
+        this.idMapper = idMapper;
+        this.contentBuilder = contentBuilder;
+        this.graphLoader = graphLoader;
+    }
 
     public string Key => contentSourceModel.Key;
 
@@ -34,7 +45,7 @@ internal class GraphContentSource : CachableContentSource
         GetContentOptions getContentOptions, 
         CancellationToken cancellationToken = default)
     {
-		return await GraphQuery.Internal.BatchProcessor.CallInBatchesAsync(
+		return await BatchProcessor.CallInBatchesAsync<Guid, IContent>(
 			contentGuids.ToList(), 
 			async guids =>
 		{

@@ -8,8 +8,6 @@
 using EPiServer.ContentSources;
 using EPiServer.ContentSources.Schemas;
 using EPiServer.DataAbstraction;
-using EPiServer.ServiceLocation;
-using EPiServer.Shell.ObjectEditing;
 using Microsoft.Extensions.Logging;
 using System.ComponentModel.DataAnnotations;
 using Dalnonix.Graph.Cms.ContentSources.GraphQuery;

@@ -13,13 +13,11 @@ using System.Collections.Specialized;
 using System.ComponentModel.DataAnnotations;
 using EPiServer.ContentBindings;
 using EPiServer.ContentSources;
-using EPiServer.ContentSources.Gql;
 using EPiServer.ContentSources.Schemas;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAbstraction.RuntimeModel;
 using EPiServer.Framework.Cache;
-using EPiServer.Framework.Web;
 using EPiServer.Shell.Search;
 using EPiServer.Validation;
 using EPiServer.Web;
@@ -185,7 +183,7 @@ internal class GraphContentSourceResolver : IContentSourceResolver
         // A source with a KeyFormat other than Undefined gets a GUID-based mapper; a null or
         // Undefined format falls back to stored identity mappings.
         IGraphIdMapper newIdMapper =
-            contentSourceModel.KeyFormat is not null and not GuidFormat.Undefined
+            contentSourceModel.KeyFormat is not null && contentSourceModel.KeyFormat != GuidFormat.Undefined
                 ? new GuidBasedGraphIdMapper(contentSourceModel, _contentDocumentLoader, _permanentLinkMapper, _permanentLinkMapRegister, _loggerFactory.CreateLogger<GuidBasedGraphIdMapper>())
                 : new MappedIdentityGraphIdMapper(_identityMappingService);
 

@@ -13,7 +13,6 @@ using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.Validation;
 using Dalnonix.Graph.Cms.ContentSources.GraphQuery.Internal;
-using Dalnonix.Graph.Cms.ContentSources.Validation;
 
 namespace Dalnonix.Graph.Cms.ContentSources.Internal;
 

@@ -168,8 +168,8 @@ internal class GraphSearchProvider : ISearchProvider
         {
             // A null name becomes an empty string, while a row whose id converts to null is
             // skipped.
-            var name = JsonValueConverter.GetJsonValue(item.GetPropertyOrThrow(nameField, true), null).ToString() ?? "";
-            var externalId = JsonValueConverter.GetJsonValue(item.GetPropertyOrThrow(idField, true), null).ToString();
+            var name = JsonValueConverter.GetJsonValue(item.GetPropertyOrThrow(nameField, true), null)?.ToString() ?? "";
+            var externalId = JsonValueConverter.GetJsonValue(item.GetPropertyOrThrow(idField, true), null)?.ToString();
             if (externalId is not null)
             {
                 // Ids that fail the configured key format are logged as warnings and dropped
