@@ -54,8 +54,8 @@ public class GlobalContractTests
     public async Task JobRetriesUntilTheTypesAppearThenKeepsASourceSavedUnderItsKeyAndGivesEarlierGraphSourcesTheContract()
     {
         await using var host = await GraphTestHost.StartAsync(["contract-pending.json", "sample.json"],
-            job => (job.MaxAttempts, job.RetryDelay) = (100, TimeSpan.FromSeconds(1)), waitForReady: false);
-        await WaitForLogAsync(host, "Graph source 'default' does not contain required global contract types yet. Attempt 1, waiting 00:00:01.");
+            job => (job.MaxAttempts, job.RetryDelay) = (100, TimeSpan.FromSeconds(3)), waitForReady: false);
+        await WaitForLogAsync(host, "Graph source 'default' does not contain required global contract types yet. Attempt 1, waiting 00:00:03.");
 
         // A graph source saved under a contract key while the job waits for its next attempt,
         // before any contract type exists.
