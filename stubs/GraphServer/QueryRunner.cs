@@ -3,7 +3,7 @@
  * each root field over the catalog: the field names a type, whose items are those of the type and
  * of every type deriving from it. Arguments where (full-text "_fulltext: { match }" with an
  * occurrence score, and field paths ending in "{ in: [..] }" or "{ eq: v }"), orderBy (keys in
- * order; "_ranking: RELEVANCE" or ASC/DESC per field path), skip and limit, with $variables from
+ * order; "_ranking: RELEVANCE" or ASC/DESC per field path) and limit, with $variables from
  * the request. The "items" selection shapes each item; a missing field comes out as null and
  * fields selected twice are merged. Anything that cannot run throws QueryException.
  */
@@ -52,7 +52,7 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
         foreach (var selection in operation.SelectionSet.Selections)
         {
             var field = selection as GraphQLField ?? throw new QueryException("Fragments are not supported at the root of a query.");
-            data[field.Alias?.Name.StringValue ?? field.Name.StringValue] = runner.RunType(field);
+            data[field.Name.StringValue] = runner.RunType(field);
         }
 
         return data;
@@ -68,7 +68,7 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
 
         Obj? where = null;
         var sortKeys = new List<SortKey>();
-        int skip = 0, limit = int.MaxValue;
+        var limit = int.MaxValue;
         foreach (var argument in field.Arguments?.Items ?? [])
         {
             var name = argument.Name.StringValue;
@@ -78,7 +78,6 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
                 case "where": where = value as Obj ?? (value is null ? null : throw new QueryException("Argument 'where' must be an object.")); break;
                 case "orderBy": AddSortKeys(value, [], sortKeys); break;
                 case "limit": limit = Count(name, value) ?? int.MaxValue; break;
-                case "skip": skip = Count(name, value) ?? 0; break;
                 default: throw new QueryException($"Unknown argument '{name}' on type '{type}'.");
             }
         }
@@ -91,16 +90,15 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
         var ordered = rows.Order(Comparer<(Row Row, int Score)>.Create((a, b) => Compare(a, b, sortKeys))).ToList();
 
         var result = new JsonObject();
-        foreach (var (key, fields) in Group([field.SelectionSet ?? throw new QueryException($"Type '{type}' needs a selection such as 'items {{ _id }}'.")], null))
+        foreach (var (key, fields) in Group([field.SelectionSet ?? throw new QueryException($"Type '{type}' needs a selection such as 'items {{ _id }}'.")]))
         {
             var name = fields[0].Name.StringValue;
             result[key] = name switch
             {
-                "total" => rows.Count,
-                "items" => new JsonArray(ordered.Skip(skip).Take(limit)
-                    .Select(r => Shape(r.Row.Item, r.Row.Type, SubSelections(fields) ?? throw new QueryException("'items' needs a selection of fields.")))
+                "items" => new JsonArray(ordered.Take(limit)
+                    .Select(r => Shape(r.Row.Item, SubSelections(fields) ?? throw new QueryException("'items' needs a selection of fields.")))
                     .ToArray()),
-                _ => throw new QueryException($"Field '{name}' is not available on type '{type}'; select 'items' or 'total'."),
+                _ => throw new QueryException($"Field '{name}' is not available on type '{type}'; select 'items'."),
             };
         }
 
@@ -186,9 +184,6 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
     {
         switch (value)
         {
-            case List<object?> list:
-                list.ForEach(v => AddSortKeys(v, path, keys));
-                break;
             case Obj fields:
                 foreach (var (key, direction) in fields)
                 {
@@ -253,7 +248,7 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
         _ => null,
     };
 
-    private JsonNode? Shape(JsonElement? value, string? type, List<GraphQLSelectionSet> selections)
+    private static JsonNode? Shape(JsonElement? value, List<GraphQLSelectionSet> selections)
     {
         if (value is not { ValueKind: not (JsonValueKind.Null or JsonValueKind.Undefined) } element)
         {
@@ -262,7 +257,7 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
 
         if (element.ValueKind == JsonValueKind.Array)
         {
-            return new JsonArray(element.EnumerateArray().Select(e => Shape(e, null, selections)).ToArray());
+            return new JsonArray(element.EnumerateArray().Select(e => Shape(e, selections)).ToArray());
         }
 
         if (element.ValueKind != JsonValueKind.Object)
@@ -270,14 +265,12 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
             return JsonSerializer.SerializeToNode(element);
         }
 
-        type ??= Get(element, ["_itemMetadata", "type"], 0) is { ValueKind: JsonValueKind.String } t ? t.GetString() : null;
         var result = new JsonObject();
-        foreach (var (key, fields) in Group(selections, type))
+        foreach (var (key, fields) in Group(selections))
         {
             var name = fields[0].Name.StringValue;
             var child = element.TryGetProperty(name, out var found) ? found : (JsonElement?)null;
-            result[key] = name == "__typename" ? type
-                : SubSelections(fields) is { } sub ? Shape(child, null, sub)
+            result[key] = SubSelections(fields) is { } sub ? Shape(child, sub)
                 : child is { ValueKind: not JsonValueKind.Null } leaf ? JsonSerializer.SerializeToNode(leaf) : null;
         }
 
@@ -287,25 +280,14 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
     private static List<GraphQLSelectionSet>? SubSelections(List<GraphQLField> fields)
         => fields.Where(f => f.SelectionSet is not null).Select(f => f.SelectionSet!).ToList() is { Count: > 0 } list ? list : null;
 
-    /// <summary>Fields by response name in first-seen order; inline fragments apply when the type matches.</summary>
-    private List<(string Key, List<GraphQLField> Fields)> Group(IEnumerable<GraphQLSelectionSet> sets, string? type, List<(string Key, List<GraphQLField> Fields)>? groups = null)
+    /// <summary>Fields by name in first-seen order; a field selected twice is one group.</summary>
+    private static List<(string Key, List<GraphQLField> Fields)> Group(IEnumerable<GraphQLSelectionSet> sets)
     {
-        groups ??= [];
+        var groups = new List<(string Key, List<GraphQLField> Fields)>();
         foreach (var selection in sets.SelectMany(s => s.Selections))
         {
-            if (selection is GraphQLInlineFragment fragment)
-            {
-                var condition = fragment.TypeCondition?.Type.Name.StringValue;
-                if (condition is null || (type is not null && catalog.IsA(type, condition)))
-                {
-                    Group([fragment.SelectionSet], type, groups);
-                }
-
-                continue;
-            }
-
-            var field = selection as GraphQLField ?? throw new QueryException("Named fragments are not supported; use inline fragments.");
-            var key = field.Alias?.Name.StringValue ?? field.Name.StringValue;
+            var field = selection as GraphQLField ?? throw new QueryException("Fragments are not supported.");
+            var key = field.Name.StringValue;
             var index = groups.FindIndex(g => g.Key == key);
             if (index < 0)
             {
@@ -313,7 +295,7 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
             }
             else
             {
-                groups[index].Fields.Add(groups[index].Fields[0].Name.StringValue == field.Name.StringValue ? field : throw new QueryException($"'{key}' names two different fields."));
+                groups[index].Fields.Add(field);
             }
         }
 
@@ -336,11 +318,9 @@ public sealed class QueryRunner(SourceCatalog catalog, GraphQLOperationDefinitio
 
     private object? Variable(string name)
     {
-        var definition = operation.Variables?.Items.FirstOrDefault(v => v.Variable.Name.StringValue == name)
+        _ = operation.Variables?.Items.FirstOrDefault(v => v.Variable.Name.StringValue == name)
             ?? throw new QueryException($"Variable '${name}' is not declared.");
-        return variables is { ValueKind: JsonValueKind.Object } given && given.TryGetProperty(name, out var json) ? FromJson(json)
-            : definition.DefaultValue is { } fallback ? Value(fallback)
-            : null;
+        return variables is { ValueKind: JsonValueKind.Object } given && given.TryGetProperty(name, out var json) ? FromJson(json) : null;
     }
 
     private static object? FromJson(JsonElement json) => json.ValueKind switch
