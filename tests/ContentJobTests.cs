@@ -96,6 +96,7 @@ public class ContentJobTests
         Assert.Equal(queries, GraphQueries(host));
         Assert.Equal(2, search.Search(new Query { SearchQuery = "bike", SearchRoots = [wasteBasket, "1"] }).Count());
         Assert.Equal(["Wheel World"], search.Search(new Query { SearchQuery = "bike", MaxResults = 1 }).Select(r => r.Title));
+        Assert.Equal([""], search.Search(new Query { SearchQuery = "comics" }).Select(r => r.Title));
         Assert.Equal(["Harbour at dawn"], Search(host, "graph/photos/cmp/Photo").Search(new Query { SearchQuery = "harbour" }).Select(r => r.Title));
         Assert.Contains(host.Logs.Entries, e => e.Level == LogLevel.Warning && e.Category.EndsWith("GraphSearchProvider") && e.Message.Contains("'harbour-2'"));
 

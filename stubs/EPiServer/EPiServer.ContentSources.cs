@@ -246,7 +246,7 @@ public class ContentSourceModelStore(IServiceProvider serviceProvider, ILogger<C
             }
             catch (Exception e)
             {
-                logger.LogError(e, "{Subscriber} failed to handle {Event}.", subscriber.GetType().Name, typeof(TEvent).Name);
+                logger.SubscriberFailed(e, subscriber.GetType().Name, typeof(TEvent).Name);
             }
         }
     }
@@ -255,4 +255,10 @@ public class ContentSourceModelStore(IServiceProvider serviceProvider, ILogger<C
     {
         public IContentSource? Source { get; set; }
     }
+}
+
+internal static partial class ContentSourceModelStoreLoggerExtensions
+{
+    [LoggerMessage(Level = LogLevel.Error, Message = "{Subscriber} failed to handle {Event}.")]
+    public static partial void SubscriberFailed(this ILogger<ContentSourceModelStore> logger, Exception exception, string subscriber, string @event);
 }
