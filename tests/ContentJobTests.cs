@@ -187,6 +187,7 @@ public class ContentJobTests
         var link = Link(host, "articles", RedCarArticle);
         Assert.Equal("Choosing a red car", Load(host, link)!.Name);
         host.WriteData("sample.json", host.ReadData("sample.json").Replace("Choosing a red car", "Choosing a blue car"));
+        Assert.Equal("Choosing a red car", Load(host, link)!.Name);
 
         await PostWebhookAsync(host, $$$"""{"type":{"subject":"doc","action":"updated"},"data":{"docId":"{{{RedCarArticle}}}"}}""");
 
@@ -205,6 +206,23 @@ public class ContentJobTests
 
         await UntilAsync(() => Load(host, link)!.Name == "Wheel Palace");
         Assert.DoesNotContain(host.Logs.Entries, e => e.Category.EndsWith("GraphWebhookDispatcher"));
+    }
+
+    [Fact]
+    public async Task WebhooksWithAnUnexpectedSubjectOrInvalidJsonAreLoggedAndLaterOnesStillProcessed()
+    {
+        await using var host = await StartAsync("stores");
+        var link = Link(host, "stores", "wheel-world");
+        Assert.Equal("Wheel World", Load(host, link)!.Name);
+        host.WriteData("content.json", host.ReadData("content.json").Replace("Wheel World", "Wheel Palace"));
+
+        await PostWebhookAsync(host, """{"type":{"subject":"page","action":"updated"},"data":{"docId":"wheel-world"}}""");
+        await PostWebhookAsync(host, """{"type":{"subject":"doc",""");
+        await PostWebhookAsync(host, """{"type":{"subject":"Doc","action":"updated"},"data":{"docId":"wheel-world"}}""");
+
+        await UntilAsync(() => Load(host, link)!.Name == "Wheel Palace");
+        Assert.Equal([LogLevel.Warning, LogLevel.Error], host.Logs.Entries.Where(e => e.Category.EndsWith("GraphWebhookDispatcher")).Select(e => e.Level));
+        Assert.True(host.Logs.Contains("unexpected subject 'page'"));
     }
 
     private static async Task<GraphTestHost> StartAsync(params string[] sources)

@@ -48,8 +48,9 @@ internal sealed class GraphTestHost : IAsyncDisposable
     /// Copies the named files of TestData (or of the Graph replacement's sample data) into a new
     /// data folder, starts the Graph replacement over it and the host against that, and waits
     /// until the global contract job has run. Returns before that wait when waitForReady is false.
+    /// Settings are added to the host's configuration.
     /// </summary>
-    public static async Task<GraphTestHost> StartAsync(string[] dataFiles, Action<GraphGlobalContractProvisioningJob>? configureJob = null, bool waitForReady = true)
+    public static async Task<GraphTestHost> StartAsync(string[] dataFiles, Action<GraphGlobalContractProvisioningJob>? configureJob = null, bool waitForReady = true, Dictionary<string, string?>? settings = null)
     {
         var dataFolder = Directory.CreateTempSubdirectory("graph-data-").FullName;
         foreach (var file in dataFiles)
@@ -71,6 +72,7 @@ internal sealed class GraphTestHost : IAsyncDisposable
             ["Graph:Secret"] = "test-secret",
             ["Platform:Graph:Callback:ApiKey"] = WebhookApiKey,
         });
+        builder.Configuration.AddInMemoryCollection(settings ?? []);
         builder.Logging.ClearProviders().AddProvider(logs);
         builder.Services.AddCmsHost();
         builder.Services.AddGraphContentSources();
