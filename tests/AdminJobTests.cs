@@ -6,6 +6,7 @@
  * of its key format and of its content type's GUID and name.
  */
 using System.ComponentModel.DataAnnotations;
+using Dalnonix.Graph.Cms.ContentSources.GraphQuery;
 using Dalnonix.Graph.Cms.ContentSources.GraphQuery.Internal;
 using Dalnonix.Graph.Cms.ContentSources.Internal;
 using EPiServer.ContentSources;
@@ -45,6 +46,27 @@ public class AdminJobTests
         Assert.Contains(product.Properties, p => p.Name == "maker" && p.Type.Type == "Maker" && p.Index && !p.Searchable);
         Assert.Contains(schema.PropertyTypes, t => t.Key == "Maker" && t.Properties.Single().Name == "name");
         await Assert.ThrowsAsync<ContentSourceNotFoundException>(() => UIProvider(host).GetSourceSchemaAsync("nowhere"));
+
+        // Types that list each other as bases, each naming a contract base in other letter case.
+        host.WriteData("loop.json", """
+            { "id": "loop", "contentTypes": {
+              "Egg": { "contentType": ["Hen", "_item"], "properties": { "shell": { "type": "String" } } },
+              "Hen": { "contentType": ["Egg", "_item"], "properties": { "wing": { "type": "String" } } } } }
+            """);
+        var egg = Assert.Single((await UIProvider(host).GetSourceSchemaAsync("loop")).ContentTypes, t => t.Key == "Egg");
+        Assert.Contains("Hen", egg.BaseTypes.Select(b => b.Key));
+        Assert.Equal(["_itemMetadata", "shell", "wing"], egg.Properties.Select(p => p.Name).Order());
+
+        // Lookups of two sources at once, both extending the cached _Item, each get its properties.
+        var introspector = host.Get<ITypeIntrospector>();
+        var sources = await Task.WhenAll(new[] { "shop", "loop" }.Select(s => introspector.GetContentTypesAsync(s)));
+        await Task.WhenAll(sources.Select(types => Task.Run(() =>
+        {
+            for (var i = 0; i < 1000; i++)
+            {
+                Assert.All(types.Where(t => t.Name is "Base" or "Egg"), t => Assert.Contains("_itemMetadata", t.Properties.Keys));
+            }
+        })));
     }
 
     [Fact]

@@ -18,6 +18,7 @@ using EPiServer.Shell.Search;
 using EPiServer.Web;
 using EPiServer.Web.Internal;
 using Dalnonix.Graph.Cms.ContentSources.Internal;
+using Dalnonix.Graph.Cms.ContentSources.Webhooks;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
@@ -209,20 +210,34 @@ public class ContentJobTests
     }
 
     [Fact]
-    public async Task WebhooksWithAnUnexpectedSubjectOrInvalidJsonAreLoggedAndLaterOnesStillProcessed()
+    public async Task WebhooksWithAnUnexpectedSubjectInvalidJsonOrAProcessorTimeoutAreLoggedLaterOnesStillProcessedAndAFullQueueAnswers429()
     {
-        await using var host = await StartAsync("stores");
+        var processor = new SlowProcessor();
+        await using var host = await GraphTestHost.StartAsync(["default.json", "content.json"], configureServices: s => s.AddSingleton<IGraphWebhookProcessor>(processor));
+        await host.SaveAsync(GraphTestHost.GraphSource("stores", "cmp", "Store", "code", "name"));
         var link = Link(host, "stores", "wheel-world");
         Assert.Equal("Wheel World", Load(host, link)!.Name);
         host.WriteData("content.json", host.ReadData("content.json").Replace("Wheel World", "Wheel Palace"));
 
         await PostWebhookAsync(host, """{"type":{"subject":"page","action":"updated"},"data":{"docId":"wheel-world"}}""");
         await PostWebhookAsync(host, """{"type":{"subject":"doc",""");
+        await PostWebhookAsync(host, """{"type":{"subject":"doc","action":"updated"},"data":{"docId":"timeout"}}""");
         await PostWebhookAsync(host, """{"type":{"subject":"Doc","action":"updated"},"data":{"docId":"wheel-world"}}""");
 
         await UntilAsync(() => Load(host, link)!.Name == "Wheel Palace");
-        Assert.Equal([LogLevel.Warning, LogLevel.Error], host.Logs.Entries.Where(e => e.Category.EndsWith("GraphWebhookDispatcher")).Select(e => e.Level));
+        Assert.Equal([LogLevel.Warning, LogLevel.Error, LogLevel.Error], host.Logs.Entries.Where(e => e.Category.EndsWith("GraphWebhookDispatcher")).Select(e => e.Level));
         Assert.True(host.Logs.Contains("unexpected subject 'page'"));
+
+        // While the processor holds one notification, 100 more fill the queue and the next is refused.
+        var statuses = new List<HttpStatusCode>();
+        foreach (var id in Enumerable.Range(0, 102).Select(i => i == 0 ? "hold" : "filler"))
+        {
+            statuses.Add(await SendWebhookAsync(host, $$$"""{"type":{"subject":"doc","action":"updated"},"data":{"docId":"{{{id}}}"}}"""));
+        }
+
+        processor.Release.SetResult();
+        Assert.Contains(HttpStatusCode.TooManyRequests, statuses);
+        Assert.True(host.Logs.Contains("due to full buffer"));
     }
 
     private static async Task<GraphTestHost> StartAsync(params string[] sources)
@@ -257,12 +272,37 @@ public class ContentJobTests
     private static int GraphQueries(GraphTestHost host) =>
         host.Logs.Entries.Count(e => e.Message.StartsWith("Sending HTTP request POST") && e.Message.Contains("/graphql"));
 
-    private static async Task PostWebhookAsync(GraphTestHost host, string body)
+    private static async Task PostWebhookAsync(GraphTestHost host, string body) =>
+        Assert.Equal(HttpStatusCode.Accepted, await SendWebhookAsync(host, body));
+
+    private static async Task<HttpStatusCode> SendWebhookAsync(GraphTestHost host, string body)
     {
         using var client = new HttpClient { BaseAddress = host.HostAddress };
         using var request = new HttpRequestMessage(HttpMethod.Post, "_cms/webhooks/graph") { Content = new StringContent(body) };
         request.Headers.Add("opti-webhook-api-key", GraphTestHost.WebhookApiKey);
-        Assert.Equal(HttpStatusCode.Accepted, (await client.SendAsync(request)).StatusCode);
+        return (await client.SendAsync(request)).StatusCode;
+    }
+
+    /// <summary>
+    /// A processor after the add-on's own: on the id "timeout" it fails as on a timeout of its own,
+    /// and on "hold" it waits until released.
+    /// </summary>
+    private sealed class SlowProcessor : IGraphWebhookProcessor
+    {
+        public TaskCompletionSource Release { get; } = new();
+
+        public async Task ProcessAsync(IList<ItemChange> items, CancellationToken cancellationToken = default)
+        {
+            if (items[0].Id == "hold")
+            {
+                await Release.Task.WaitAsync(cancellationToken);
+            }
+
+            if (items[0].Id == "timeout")
+            {
+                throw new TaskCanceledException("The processor's own request timed out.");
+            }
+        }
     }
 
     private static async Task UntilAsync(Func<bool> condition)

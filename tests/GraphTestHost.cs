@@ -48,9 +48,9 @@ internal sealed class GraphTestHost : IAsyncDisposable
     /// Copies the named files of TestData (or of the Graph replacement's sample data) into a new
     /// data folder, starts the Graph replacement over it and the host against that, and waits
     /// until the global contract job has run. Returns before that wait when waitForReady is false.
-    /// Settings are added to the host's configuration.
+    /// Settings are added to the host's configuration, and configureServices registers more services.
     /// </summary>
-    public static async Task<GraphTestHost> StartAsync(string[] dataFiles, Action<GraphGlobalContractProvisioningJob>? configureJob = null, bool waitForReady = true, Dictionary<string, string?>? settings = null)
+    public static async Task<GraphTestHost> StartAsync(string[] dataFiles, Action<GraphGlobalContractProvisioningJob>? configureJob = null, bool waitForReady = true, Dictionary<string, string?>? settings = null, Action<IServiceCollection>? configureServices = null)
     {
         var dataFolder = Directory.CreateTempSubdirectory("graph-data-").FullName;
         foreach (var file in dataFiles)
@@ -76,6 +76,7 @@ internal sealed class GraphTestHost : IAsyncDisposable
         builder.Logging.ClearProviders().AddProvider(logs);
         builder.Services.AddCmsHost();
         builder.Services.AddGraphContentSources();
+        configureServices?.Invoke(builder.Services);
         var host = builder.Build();
         host.MapControllers();
         configureJob?.Invoke(host.Services.GetRequiredService<GraphGlobalContractProvisioningJob>());

@@ -72,7 +72,7 @@ internal class TypeIntrospector : ITypeIntrospector, IDisposable
         // merges inside GetContentTypes would see empty caches.
         await InitGlobalContentContractAsync(cancellationToken);
 
-        var document = await LoadDocumentAsync(source, cancellationToken);
+        using var document = await LoadDocumentAsync(source, cancellationToken);
         var contentTypes = GetContentTypes(source, document);
         // An exact-case match is preferred, so with both "Page" and "page" present the exact one
         // is chosen; a case-insensitive match comes next, then an exception. Each FirstOrDefault
@@ -285,7 +285,7 @@ internal class TypeIntrospector : ITypeIntrospector, IDisposable
     /// </summary>
     protected virtual async Task LoadGlobalContentTypesAsync(string source, CancellationToken cancellationToken)
     {
-        var document = await LoadDocumentAsync(source, cancellationToken);
+        using var document = await LoadDocumentAsync(source, cancellationToken);
         var propertyTypes = GetPropertyTypes(source, document)
                             ?? throw new InvalidOperationException(
                                 $"Could not load property types from graph '{source}'.");
@@ -531,35 +531,47 @@ internal class TypeIntrospector : ITypeIntrospector, IDisposable
 
     /// <summary>
     /// Bases named in ContentType are looked up first in this document (ordinal names) and then in
-    /// the default-contract cache; other names are ignored.
+    /// the default-contract cache; other names are ignored. A type already being merged further up
+    /// the path is not merged again, so types that list each other as bases end.
     /// </summary>
     private void MergeBaseContentTypeProperties(
         string source,
         GraphContentType graphContentType,
-        IDictionary<string, GraphContentType> baseGraphContentTypes)
+        IDictionary<string, GraphContentType> baseGraphContentTypes,
+        HashSet<string>? path = null)
     {
+        path ??= new HashSet<string>(StringComparer.Ordinal);
+        if (!path.Add(graphContentType.Name))
+        {
+            return;
+        }
+
         NormalizeProperties(graphContentType.Properties, graphContentType.Name);
         foreach (var contentTypeName in graphContentType.ContentType)
         {
             if (baseGraphContentTypes.TryGetValue(contentTypeName, out var baseGraphContentType))
             {
-                MergeBaseContentTypeProperties(source, baseGraphContentType, baseGraphContentTypes);
+                MergeBaseContentTypeProperties(source, baseGraphContentType, baseGraphContentTypes, path);
                 // Merging the base's own bases before copying from it means a grandparent's
                 // properties reach the derived type in one pass.
                 MergeContentTypeProperties(graphContentType, baseGraphContentType);
                 continue;
             }
 
-            // A base found only in the default contract is added to the dictionary so it is
-            // returned with this source's types. The cached instance itself is passed on, so
-            // merges into it change the object the cache holds.
-            if (GlobalContractContentTypeCache.TryGetValue(contentTypeName, out var globalType))
+            // A base found only in the default contract is added to the dictionary, once under its
+            // cached name, so it is returned with this source's types. A copy of the cached instance
+            // is passed on, so merges into it leave the cache, which other lookups read at the same
+            // time, unchanged.
+            if (GlobalContractContentTypeCache.TryGetValue(contentTypeName, out var cachedType))
             {
-                baseGraphContentTypes.Add(globalType.Name, globalType);
-                MergeBaseContentTypeProperties(source, globalType, baseGraphContentTypes);
+                var globalType = cachedType with { Properties = new(cachedType.Properties, cachedType.Properties.Comparer) };
+                baseGraphContentTypes.TryAdd(globalType.Name, globalType);
+                MergeBaseContentTypeProperties(source, globalType, baseGraphContentTypes, path);
                 MergeContentTypeProperties(graphContentType, globalType);
             }
         }
+
+        path.Remove(graphContentType.Name);
     }
 
     /// <summary>

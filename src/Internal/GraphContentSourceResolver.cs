@@ -243,20 +243,22 @@ internal class GraphContentSourceResolver : IContentSourceResolver
         var contentTypeLookup = contentTypes.ToDictionary(c => c.Name, c => (c, (TypeSchema)null!));
 
         // Depth-first walk over base-type names: for each name found in the lookup it yields that
-        // type's schema followed by all of its own bases; unknown names are skipped. Example: A
-        // extends B and B extends C, so walking ["B"] yields B (whose BaseTypes is [C]) and then
-        // C.
+        // type's schema followed by all of its own bases; unknown names, and names already on the
+        // walk's path (types that list each other as bases), are skipped. Example: A extends B and
+        // B extends C, so walking ["B"] yields B (whose BaseTypes is [C]) and then C.
+        var path = new HashSet<string>();
         IEnumerable<TypeSchema> GetNestedTypes(IEnumerable<string> baseTypes)
         {
             foreach (var name in baseTypes)
             {
-                if (contentTypeLookup.TryGetValue(name, out var type))
+                if (contentTypeLookup.TryGetValue(name, out var type) && path.Add(name))
                 {
                     var (gct, contentSourceType) = type;
                     // The bases are computed before the schema is built so the schema's BaseTypes
                     // holds them, and they are yielded again afterwards to flatten the whole
                     // chain.
                     var nestedTypes = GetNestedTypes(gct.ContentType).ToArray();
+                    path.Remove(name);
                     if (contentSourceType != null)
                     {
                         yield return contentSourceType;

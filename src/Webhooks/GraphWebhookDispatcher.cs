@@ -3,8 +3,8 @@
  * turns it into a list of item changes, and hands that list to every registered processor in turn.
  * A doc subject yields one change from data.docId, a bulk subject yields one change per entry of
  * data.items, and any other subject yields nothing. An empty result skips the processors.
- * Malformed payloads and processor failures are logged and the loop moves on; only cancellation
- * ends it.
+ * Malformed payloads and processor failures are logged and the loop moves on; only the host's
+ * cancellation ends it.
  */
 using System;
 using System.Collections.Generic;
@@ -97,10 +97,10 @@ internal class GraphWebhookDispatcher : BackgroundService
                     }
                 }
             }
-            catch (OperationCanceledException)
+            catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
             {
-                // A cancelled read or processor call ends the loop, and the notification being
-                // handled is not retried.
+                // Cancellation by the host ends the loop, and the notification being handled is
+                // not retried. A processor's own cancellation, such as a timeout, is logged below.
                 stopping = true;
             }
             catch (Exception ex)

@@ -48,14 +48,14 @@ internal class GraphWebhookChannel
     /// <param name="meterFactory">Factory for creating meter used to create metrics.</param>
     public GraphWebhookChannel(ILogger<GraphWebhookChannel> logger, IMeterFactory meterFactory)
     {
-        // This capacity and _capacity below must stay equal, because the gauge subtracts the
-        // channel's count from _capacity. SingleReader matches the one dispatcher loop, and
-        // SingleWriter is false because concurrent requests write at the same time.
+        // This capacity and _capacity below must stay equal. SingleReader matches the one
+        // dispatcher loop, and SingleWriter is false because concurrent requests write at the same
+        // time. When full, TryWrite refuses the new item, so the loss is logged and reported.
         var boundedChannelOptions = new BoundedChannelOptions(100)
         {
             SingleReader = true,
             SingleWriter = false,
-            FullMode = BoundedChannelFullMode.DropNewest,
+            FullMode = BoundedChannelFullMode.Wait,
         };
 
         _contentChangeChannel = Channel.CreateBounded<GraphWebhookData>(boundedChannelOptions);
@@ -67,7 +67,7 @@ internal class GraphWebhookChannel
         // each time it is invoked.
         meter.Observe(
             "queue_depth",
-            () => _capacity - _contentChangeChannel.GetCountOrMaxInt(),
+            () => _contentChangeChannel.GetCountOrMaxInt(),
             "{count}",
             "Actual depth of the queue where webhook queries are being queued"
         );

@@ -48,6 +48,11 @@ internal class SourceSchemaReferenceConverter : JsonConverter<SourceSchemaRefere
                     case "description":
                         description = reader.GetString();
                         break;
+                    default:
+                        // An object or array value is skipped whole, so its members are not read
+                        // as this object's.
+                        reader.Skip();
+                        break;
                 }
             }
         }
