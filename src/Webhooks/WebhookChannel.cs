@@ -38,7 +38,6 @@ internal static partial class WebhookChannelExtensions
 internal class GraphWebhookChannel
 {
     private readonly Channel<GraphWebhookData> _contentChangeChannel;
-    private readonly int _capacity;
     private readonly ILogger<GraphWebhookChannel> _logger;
 
     /// <summary>
@@ -48,9 +47,9 @@ internal class GraphWebhookChannel
     /// <param name="meterFactory">Factory for creating meter used to create metrics.</param>
     public GraphWebhookChannel(ILogger<GraphWebhookChannel> logger, IMeterFactory meterFactory)
     {
-        // This capacity and _capacity below must stay equal. SingleReader matches the one
-        // dispatcher loop, and SingleWriter is false because concurrent requests write at the same
-        // time. When full, TryWrite refuses the new item, so the loss is logged and reported.
+        // SingleReader matches the one dispatcher loop, and SingleWriter is false because
+        // concurrent requests write at the same time. When full, TryWrite refuses the new item, so
+        // the loss is logged and reported.
         var boundedChannelOptions = new BoundedChannelOptions(100)
         {
             SingleReader = true,
@@ -59,7 +58,6 @@ internal class GraphWebhookChannel
         };
 
         _contentChangeChannel = Channel.CreateBounded<GraphWebhookData>(boundedChannelOptions);
-        _capacity = 100;
         _logger = logger;
 
         var meter = meterFactory.CreateMeter(nameof(Dalnonix.Graph.Cms.ContentSources));
