@@ -112,7 +112,7 @@ public static class ServiceCollectionExtensions
             services.AddSingleton<Marker>();
 
             // Http/json client setup
-            services.AddHttpClient("GraphContentSourceClient")
+            services.AddHttpClient(GraphConstants.HttpClientName)
                     .ConfigureHttpClient((services, client) =>
                     {
                         var graphOptions = services.GetRequiredService<IOptions<GraphOptions>>();

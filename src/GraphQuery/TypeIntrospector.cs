@@ -152,7 +152,7 @@ internal class TypeIntrospector : ITypeIntrospector, IDisposable
     {
         // The named client supplies the base address; without one the source is treated as absent
         // rather than as an error.
-        var httpClient = _httpClientFactory.CreateClient("GraphContentSourceClient");
+        var httpClient = _httpClientFactory.CreateClient(GraphConstants.HttpClientName);
 
         if (httpClient.BaseAddress is null)
         {

@@ -12,6 +12,7 @@ using EPiServer.ContentSources;
 using EPiServer.Events;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
+using Dalnonix.Graph.Cms.ContentSources.GraphQuery;
 
 namespace Dalnonix.Graph.Cms.ContentSources.Webhooks;
 
@@ -74,7 +75,7 @@ internal class GraphWebhookSubscriber(
             return;
         }
 
-        var httpClient = httpClientFactory.CreateClient("GraphContentSourceClient");
+        var httpClient = httpClientFactory.CreateClient(GraphConstants.HttpClientName);
 
 
         if (eventData is ContentSourceDeletedEvent)

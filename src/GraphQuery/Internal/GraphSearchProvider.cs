@@ -71,7 +71,7 @@ internal class GraphSearchProvider : ISearchProvider
 
             // The result count is capped at 100, so a request for 250 results asks Graph for 100,
             // while a request for 20 asks for 20.
-            var maxNoOfResults = Math.Min(100, query.MaxResults);
+            var maxNoOfResults = Math.Min(GraphConstants.MaxResultSet, query.MaxResults);
             // Only the id and name fields are fetched, and rows are ordered by relevance first
             // with the name field breaking ties.
             BaseTypeQueryBuilder graphSearchQuery = new GraphQueryBuilder().ForType(_contentSourceModel.SourceType)
