@@ -609,9 +609,9 @@ internal class TypeIntrospector : ITypeIntrospector, IDisposable
     /// adding to a dictionary during its enumeration throws. Results are yielded from the copy so
     /// that default-contract bases pulled in are included.
     /// </summary>
-    private IEnumerable<GraphContentType> ExtractContentTypes(string source, JsonElement theContentType)
+    private IEnumerable<GraphContentType> ExtractContentTypes(string source, JsonElement contentTypeElement)
     {
-        var graphContentTypes = DeserializeContentTypes(source, theContentType);
+        var graphContentTypes = DeserializeContentTypes(source, contentTypeElement);
         NormalizeContentTypes(graphContentTypes);
 
         var graphContentTypeCopy = new Dictionary<string, GraphContentType>(graphContentTypes, StringComparer.Ordinal);

@@ -152,18 +152,18 @@ internal class GraphContentBuilder : IGraphContentBuilder
             // Duplicates are only logged: the mapper is asked once per distinct ID, but every
             // item, duplicates included, is still built as its own instance from the shared
             // mapping.
-            var uniqueIdsByExternalId = items
+            var externalIds = items
                 .Select(x => x.id)
                 .ToList();
-            var uniqueIdFields = uniqueIdsByExternalId.Distinct().ToList();
-            if (uniqueIdsByExternalId.Count != uniqueIdFields.Count)
+            var uniqueExternalIds = externalIds.Distinct().ToList();
+            if (externalIds.Count != uniqueExternalIds.Count)
             {
                 _logger.DuplicateExternalIds(itemSourceModel.Key);
             }
 
             // Mapped results are keyed case-insensitively, so "ABC" in the JSON matches a mapping
             // for "abc"; ToDictionary throws if two returned mappings differ only by case.
-            var mappedIdsByExternalId = _graphIdMapper.Resolve(itemSourceModel.Key, uniqueIdFields, true)
+            var mappedIdsByExternalId = _graphIdMapper.Resolve(itemSourceModel.Key, uniqueExternalIds, true)
                 .ToList()
                 .ToDictionary(m => m.ExternalId, m => m, StringComparer.OrdinalIgnoreCase);
 
@@ -220,13 +220,13 @@ internal class GraphContentBuilder : IGraphContentBuilder
 
             // GUIDs that Find does not return are dropped below; ToDictionary throws if Find
             // returns the same Guid twice.
-            var uniquePermanentLinkIds = _permanentLinkMapper
+            var permanentLinkMapsByGuid = _permanentLinkMapper
                 .Find(uniqueGuids)
                 .ToDictionary(pl => pl.Guid, pl => pl);
 
             foreach (var (index, guid, jsonElement) in permanentLinkIdsByRawId)
             {
-                if (uniquePermanentLinkIds.TryGetValue(guid, out var permanentLinkMap))
+                if (permanentLinkMapsByGuid.TryGetValue(guid, out var permanentLinkMap))
                 {
                     // Items resolved through permanent links are always built with the outer
                     // model, whatever their metadata type.

@@ -504,12 +504,12 @@ internal class GraphContentSourceResolver : IContentSourceResolver
 
         // All request errors are attached to the exception's Data keyed by property name; ??=
         // keeps the first error per property, and the message comes from the first error overall.
-        var contractTypeOnlyValidationResult = ValidateContentSource(contentSourceModel);
-        if (contractTypeOnlyValidationResult.Count > 0)
+        var requestValidationErrors = ValidateContentSource(contentSourceModel);
+        if (requestValidationErrors.Count > 0)
         {
             // Highlight the offending properties so the admin UI can show a field-level message.
-            var validationException = new ValidationException(contractTypeOnlyValidationResult[0].ErrorMessage);
-            foreach (var validationError in contractTypeOnlyValidationResult)
+            var validationException = new ValidationException(requestValidationErrors[0].ErrorMessage);
+            foreach (var validationError in requestValidationErrors)
             {
                 var propertyName = validationError.PropertyName;
                 if (!string.IsNullOrEmpty(propertyName))

@@ -216,12 +216,12 @@ internal class GuidFormatValidator : IContextValidate<ContentSourceModel, Conten
     /// <summary>
     /// Returns Undefined when no supported format accepts the id.
     /// </summary>
-    private GuidFormat ResolveGuidFormat(string v)
+    private GuidFormat ResolveGuidFormat(string id)
     {
         // keep order matter.
         foreach (var format in _supportedGuidFormats)
         {
-            if (format.IsValid(v))
+            if (format.IsValid(id))
             {
                 return format;
             }

@@ -15,8 +15,8 @@ namespace Dalnonix.Graph.Cms.ContentSources.Webhooks;
 [Controller]
 internal class GraphWebhookController : ControllerBase
 {
-    private readonly GraphWebhookChannel _webhookDispatcher;
-    private readonly IOptions<GraphWebhookOptions> _optionsMonitor;
+    private readonly GraphWebhookChannel _webhookChannel;
+    private readonly IOptions<GraphWebhookOptions> _webhookOptions;
     internal const string WebhookPath = "/_cms/webhooks/graph";
     /// <summary>
     /// Must stay the same text as the JSON property name in GraphWebhookApiHeader, which tells the
@@ -27,12 +27,12 @@ internal class GraphWebhookController : ControllerBase
     /// <summary>
     /// Initializes a new instance of the <see cref="GraphWebhookController" /> class.
     /// </summary>
-    /// <param name="webhookDispatcher">Channel where valid webhooks are queued into.</param>
-    /// <param name="optionsMonitor">Options containing appsettings values.</param>
-    public GraphWebhookController(GraphWebhookChannel webhookDispatcher, IOptions<GraphWebhookOptions> optionsMonitor)
+    /// <param name="webhookChannel">Channel where valid webhooks are queued into.</param>
+    /// <param name="webhookOptions">Options containing appsettings values.</param>
+    public GraphWebhookController(GraphWebhookChannel webhookChannel, IOptions<GraphWebhookOptions> webhookOptions)
     {
-        _webhookDispatcher = webhookDispatcher;
-        _optionsMonitor = optionsMonitor;
+        _webhookChannel = webhookChannel;
+        _webhookOptions = webhookOptions;
     }
 
     /// <summary>
@@ -50,13 +50,13 @@ internal class GraphWebhookController : ControllerBase
     {
         // An empty or absent header is rejected before any comparison. The comparison is ordinal,
         // so a key that differs only in letter case is also rejected.
-        if (string.IsNullOrEmpty(apiKey) || !string.Equals(apiKey, _optionsMonitor.Value.WebhookApiKey, StringComparison.Ordinal))
+        if (string.IsNullOrEmpty(apiKey) || !string.Equals(apiKey, _webhookOptions.Value.WebhookApiKey, StringComparison.Ordinal))
         {
             return Unauthorized(new { Message = "Required token header was missing or wrong." });
         }
 
         // queue the data for invalidation, returning FALSE is a bad scenario so alert that
-        if (!_webhookDispatcher.TryWrite(content))
+        if (!_webhookChannel.TryWrite(content))
         {
             // inform the caller that he shouldn't have called us at times
             return StatusCode(StatusCodes.Status429TooManyRequests);

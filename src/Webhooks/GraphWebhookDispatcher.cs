@@ -79,12 +79,12 @@ internal class GraphWebhookDispatcher : BackgroundService
         {
             // Declared outside the try so the general catch can include the payload in its log
             // entry. It is still null if the read itself failed.
-            GraphWebhookData? userData = null;
+            GraphWebhookData? webhookData = null;
             try
             {
-                userData = await _webhookChannel.ReadAsync(stoppingToken);
+                webhookData = await _webhookChannel.ReadAsync(stoppingToken);
 
-                var updateItems = DeserializeItems(userData);
+                var updateItems = DeserializeItems(webhookData);
 
                 if (updateItems.Count > 0)
                 {
@@ -105,7 +105,7 @@ internal class GraphWebhookDispatcher : BackgroundService
             }
             catch (Exception ex)
             {
-                _logger.UnexpectedError($"type: {userData?.Type}, data: {userData?.Data.ToString()}", ex);
+                _logger.UnexpectedError($"type: {webhookData?.Type}, data: {webhookData?.Data.ToString()}", ex);
             }
         }
     }

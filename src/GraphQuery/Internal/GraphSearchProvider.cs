@@ -135,7 +135,7 @@ internal class GraphSearchProvider : ISearchProvider
     {
         foreach (var contentReferenceAndName in contentItems)
         {
-            yield return new SearchResult(MakeEditUr(contentReferenceAndName.ContentLink).ToString(), HttpUtility.HtmlEncode(contentReferenceAndName.Name))
+            yield return new SearchResult(MakeEditUrl(contentReferenceAndName.ContentLink).ToString(), HttpUtility.HtmlEncode(contentReferenceAndName.Name))
             {
                 IconCssClass = "epi-resourceIcon epi-resourceIcon-block",
                 Metadata = {
@@ -149,7 +149,7 @@ internal class GraphSearchProvider : ISearchProvider
         }
     }
 
-    private Url MakeEditUr(ContentReference contentLink)
+    private Url MakeEditUrl(ContentReference contentLink)
     {
         return _editUrlResolver.GetEditViewUrl(contentLink);
     }
