@@ -508,10 +508,9 @@ internal class TypeIntrospector : ITypeIntrospector, IDisposable
     private static string GetInterfaceTypeName(GraphContentType interfaceType)
     {
         var name = interfaceType.Name;
-        var returnType = name.StartsWith('_')
+        return name.StartsWith('_')
             ? $"_I{name[1..]}"
             : $"I{interfaceType.Name}";
-        return returnType;
     }
 
     /// <summary>

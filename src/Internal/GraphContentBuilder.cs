@@ -71,15 +71,13 @@ internal class GraphContentBuilder : IGraphContentBuilder
         IList<ContentSourceModel> contentSourceModels = null)
     {
         var contentItemsIndexed = BuildIndexedFromJson(contentSourceModel, graphJsonResult, contentSourceModels);
-        var contentItems = new List<IContent>();
-        contentItems.AddRange(contentItemsIndexed.Select(x => x.Item2));
-        return contentItems;
+        return contentItemsIndexed.Select(x => x.Content).ToList();
     }
 
     public IList<(int Index, IContent Content)> BuildIndexedFromJson(ContentSourceModel contentSourceModel,
         JsonElement graphJsonResult, IList<ContentSourceModel> contentSourceModels = null)
     {
-        var contentItems = new List<(int, IContent)>();
+        var contentItems = new List<(int Index, IContent Content)>();
         // The source model must have an "Id" mapping; its value is the field path read from every
         // item to get that item's external ID.
         var propertyMappingFieldId = contentSourceModel.PropertyMappings["Id"];
@@ -237,11 +235,9 @@ internal class GraphContentBuilder : IGraphContentBuilder
         }
 
         // Sort by original index to restore ordering
-        contentItems.Sort((a, b) => a.Item1.CompareTo(b.Item1));
-        var contentItemsIndexed = new List<(int originalIndex, IContent content)>();
-        contentItemsIndexed.AddRange(contentItems.Select(item => (item.Item1, item.Item2)));
+        contentItems.Sort((a, b) => a.Index.CompareTo(b.Index));
 
-        return contentItemsIndexed;
+        return contentItems;
     }
 
     /// <summary>

@@ -149,14 +149,13 @@ internal class GraphContentSourceResolver : IContentSourceResolver
     }
 
     /// <summary>
-    /// Both branches receive identical dependencies and differ only in the concrete source class;
-    /// the cast gives the conditional a common interface type.
+    /// Both branches receive identical dependencies and differ only in the concrete source class.
     /// </summary>
     public IContentSource CreateContentSource(ContentSourceModel contentSourceModel, bool isContract)
     {
-        return (IContentSource) (isContract
+        return isContract
             ? new GraphContractSource(contentSourceModel, _graphIdMapperRegistry, _graphContentBuilder, _contentDocumentLoader, _contentCacheKeyCreator, _objectInstanceCache, _contentOptions)
-            : new GraphContentSource(contentSourceModel, _graphIdMapperRegistry, _graphContentBuilder, _contentDocumentLoader, _contentCacheKeyCreator, _objectInstanceCache, _contentOptions));
+            : new GraphContentSource(contentSourceModel, _graphIdMapperRegistry, _graphContentBuilder, _contentDocumentLoader, _contentCacheKeyCreator, _objectInstanceCache, _contentOptions);
     }
 
     public void CreateAndRegisterContentProvider(ContentSourceModel contentSourceModel, IContentSource contentSource)
@@ -1181,7 +1180,7 @@ internal class GraphContentSourceResolver : IContentSourceResolver
 
             if (!match.Name.Equals(candidateName, StringComparison.Ordinal))
             {
-                GraphContentSourceResolverExtensions.DuplicateTypes(_logger, contentTypeName, propertyName, match.Name, candidateName);
+                _logger.DuplicateTypes(contentTypeName, propertyName, match.Name, candidateName);
                 // Skip with a null type makes the caller return without touching the property
                 // definition.
                 return (null, true);
@@ -1201,7 +1200,7 @@ internal class GraphContentSourceResolver : IContentSourceResolver
                 var expectedName = candidateNames.FirstOrDefault(c => c.Equals(existingByGuid.Name, StringComparison.OrdinalIgnoreCase));
                 if (expectedName is not null && !existingByGuid.Name.Equals(expectedName, StringComparison.Ordinal))
                 {
-                    GraphContentSourceResolverExtensions.DuplicateTypes(_logger, contentTypeName, propertyName, existingByGuid.Name, expectedName);
+                    _logger.DuplicateTypes(contentTypeName, propertyName, existingByGuid.Name, expectedName);
                     return (null, true);
                 }
 

@@ -199,8 +199,8 @@ internal class GraphIdMapperRegistry(IPermanentLinkMapper permanentLinkMapper, I
         // on synchronously because this interface member is synchronous.
         foreach (var contentMapper in _graphIdMappers.Values.OfType<GuidBasedGraphIdMapper>())
         {
-            var mappings = contentMapper.ResolveAsync(contentGuids.Where(guid => !resolvedResults.ContainsKey(guid))).GetAwaiter();
-            foreach (var mapping in mappings.GetResult())
+            var mappings = contentMapper.ResolveAsync(contentGuids.Where(guid => !resolvedResults.ContainsKey(guid))).GetAwaiter().GetResult();
+            foreach (var mapping in mappings)
             {
                 resolvedResults[mapping.ContentGuid] = new ContentResolveResult
                 {

@@ -10,7 +10,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using System.Runtime.InteropServices;
 using System.Text.Json;
 
 using EPiServer.ContentSources;
@@ -39,20 +38,14 @@ internal class GuidFormatValidator : IContextValidate<ContentSourceModel, Conten
         this._typeIntrospector = typeIntrospector;
         this._contentSourceQuerier = contentSourceQuerier;
 
-        const int Capacity = 5;
-        var _supportedGuidFormats = new List<GuidFormat>(Capacity);
-        // SetCount sizes the list to five default entries so the span below can fill each slot in
-        // place.
-        CollectionsMarshal.SetCount(_supportedGuidFormats, Capacity);
-        var span = CollectionsMarshal.AsSpan(_supportedGuidFormats);
-        span[0] = GuidFormat.Digits;
-        span[1] = GuidFormat.DigitsWithHyphens;
-        span[2] = GuidFormat.DigitsWithHyphensAndBraces;
-        span[3] = GuidFormat.DigitsWithHyphensAndParentheses;
-        span[4] = GuidFormat.DigitsWithThreeHyphens;
-
-        // The local of the same name shadows the field, which is why the explicit this is needed.
-        this._supportedGuidFormats = _supportedGuidFormats;
+        this._supportedGuidFormats =
+        [
+            GuidFormat.Digits,
+            GuidFormat.DigitsWithHyphens,
+            GuidFormat.DigitsWithHyphensAndBraces,
+            GuidFormat.DigitsWithHyphensAndParentheses,
+            GuidFormat.DigitsWithThreeHyphens,
+        ];
     }
 
     public IEnumerable<ValidationError> Validate(ContentSourceModel instance, ContentSourceValidationContext context)
